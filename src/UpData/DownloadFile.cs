@@ -46,7 +46,7 @@ class DownloadFile
 
             if (pb != null)
             {
-                pb.Maximum = (int)sumFileLen;
+                pb.Maximum = 100;//按百分比显示，长度未知(-1)或超过2GB时也不出错
             }
 
 
@@ -67,12 +67,12 @@ class DownloadFile
                 readLen += everyReadLen;
                 Application.DoEvents();
                 fs.Write(buf, 0, everyReadLen);
-                if (pb != null)
+                if (pb != null && sumFileLen > 0)
                 {
-                    pb.Value = (int)readLen;
+                    pb.Value = (int)(readLen * 100 / sumFileLen);
                 }
                 everyReadLen = stream.Read(buf, 0, buf.Length);
-                c = ((float)readLen / (float)sumFileLen) * 100;
+                c = sumFileLen > 0 ? ((float)readLen / (float)sumFileLen) * 100 : 0;
                 lb.Text = String.Format(xianshi, c.ToString("00.00"));
                 lb.Size = lb.PreferredSize;
                 Application.DoEvents();

@@ -37,7 +37,9 @@ namespace UpData.Tests
                     asked.Enqueue(c.Request.Url.AbsolutePath);
                     if (files.TryGetValue(c.Request.Url.AbsolutePath, out var body))
                     {
-                        c.Response.ContentLength64 = body.Length;
+                        // data.bin 不给长度（分块传输）
+                        if (c.Request.Url.AbsolutePath == "/data.bin") c.Response.SendChunked = true;
+                        else c.Response.ContentLength64 = body.Length;
                         c.Response.OutputStream.Write(body, 0, body.Length);
                     }
                     else c.Response.StatusCode = 404;
@@ -68,13 +70,15 @@ namespace UpData.Tests
         [Fact]
         public void FailedDownloadShowsErrorThenGoesOn()
         {
-            var up = UpData(dir, "lost.bin", "data.bin");
+            File.WriteAllBytes(Path.Combine(dir, "cut.bin"), Helper);
+            var up = UpData(dir, "lost.bin", "cut.bin", "data.bin");
             PressReturnUntil(() => asked.Contains("/lost.bin"));
             Thread.Sleep(2000);
             Assert.False(up.HasExited);
-            Assert.DoesNotContain("/data.bin", asked);
+            Assert.DoesNotContain("/cut.bin", asked);
             PressReturnUntil(() => up.HasExited);
             Assert.False(File.Exists(Path.Combine(dir, "lost.bin")));
+            Assert.Equal(Helper, File.ReadAllBytes(Path.Combine(dir, "cut.bin")));
             Assert.Equal(Data, File.ReadAllBytes(Path.Combine(dir, "data.bin")));
         }
 
