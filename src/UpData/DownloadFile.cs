@@ -53,7 +53,7 @@ class DownloadFile
             Stream stream = res.GetResponseStream();
 
 
-            Stream fs = new FileStream(filename, FileMode.Create);
+            Stream fs = new FileStream(filename + ".tmp", FileMode.Create);//先写临时文件，下载完整后才替换原文件
 
             long readLen = 0;
 
@@ -84,6 +84,10 @@ class DownloadFile
             fm.Close();
             fs.Close();
             stream.Close();
+            if (readLen < sumFileLen)
+                throw new IOException("下载不完整：" + readLen + "/" + sumFileLen);
+            File.Delete(filename);
+            File.Move(filename + ".tmp", filename);
         }
         catch (Exception err)
         {

@@ -28,7 +28,7 @@ namespace UpData.Tests
             var http = new HttpListener();
             http.Prefixes.Add(url);
             http.Start();
-            var files = new Dictionary<string, byte[]> { { "/Helper.exe", Helper }, { "/data.bin", Data } };
+            var files = new Dictionary<string, byte[]> { { "/Helper.exe", Helper }, { "/data.bin", Data }, { "/cut.bin", Data } };
             new Thread(() =>
             {
                 while (true)
@@ -37,10 +37,12 @@ namespace UpData.Tests
                     asked.Enqueue(c.Request.Url.AbsolutePath);
                     if (files.TryGetValue(c.Request.Url.AbsolutePath, out var body))
                     {
-                        // data.bin 不给长度（分块传输）
+                        // data.bin 不给长度（分块传输），cut.bin 只发一半就断开
                         if (c.Request.Url.AbsolutePath == "/data.bin") c.Response.SendChunked = true;
                         else c.Response.ContentLength64 = body.Length;
-                        c.Response.OutputStream.Write(body, 0, body.Length);
+                        var cut = c.Request.Url.AbsolutePath == "/cut.bin";
+                        c.Response.OutputStream.Write(body, 0, cut ? body.Length / 2 : body.Length);
+                        if (cut) { c.Response.Abort(); continue; }
                     }
                     else c.Response.StatusCode = 404;
                     c.Response.Close();
