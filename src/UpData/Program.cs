@@ -16,7 +16,6 @@ namespace UpData
             for (int i = 1; i < args.Length; i++)
             {
                 string entryname = args[i].Split(',')[0];   //进程名称
-                string url = args[i].Split(',')[1];
                 processes = Process.GetProcessesByName(entryname.Replace(".exe", ""));
                 foreach (Process p in processes)
                 {
