@@ -27,7 +27,7 @@ namespace UpData
             {
                 string entryname = args[i].Split(',')[0];   //进程名称
                 string url = args[i].Split(',')[1];
-                DownloadFile df = new DownloadFile(url,entryname,entryname+"正在更新{0}%");
+                new DownloadFile(url,entryname,entryname+"正在更新{0}%");
             }
             
 
