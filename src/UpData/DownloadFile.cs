@@ -72,7 +72,7 @@ class DownloadFile
                     pb.Value = (int)(readLen * 100 / sumFileLen);
                 }
                 everyReadLen = stream.Read(buf, 0, buf.Length);
-                c = sumFileLen > 0 ? ((float)readLen / (float)sumFileLen) * 100 : 0;
+                c = sumFileLen > 0 ? ((float)readLen / sumFileLen) * 100 : 0;
                 lb.Text = String.Format(xianshi, c.ToString("00.00"));
                 lb.Size = lb.PreferredSize;
                 Application.DoEvents();
